@@ -2,28 +2,47 @@ using System;
 using System.Collections.Generic;
 using System.Net;
 using System.Net.Sockets;
+using System.Threading.Tasks;
+using common_agent;
+using Google.Protobuf;
+using Google.Protobuf.WellKnownTypes;
+using Microsoft.Extensions.Logging;
+using Xunit;
 
 namespace PTLConnector.Tests
 {
     /// <summary>
-    /// The PTL gateway device of a test: a TcpListener on 127.0.0.1, port 0, and its one client.
+    /// The PTL gateway device of the tests: a TcpListener on 127.0.0.1, port 0, that an Agent is
+    /// started against with labels 00000001 and 00000002; InitFrame is the first frame it got.
     /// </summary>
     public sealed class Device : IDisposable
     {
         private readonly TcpListener _listener = new TcpListener(IPAddress.Loopback, 0);
-        private TcpClient _client;
+        private readonly TcpClient _client;
 
         public Device()
         {
             _listener.Start();
-        }
-
-        public int Port => ((IPEndPoint)_listener.LocalEndpoint).Port;
-
-        public void Accept()
-        {
+            int port = ((IPEndPoint)_listener.LocalEndpoint).Port;
+            Task<Errors> start = Agent.Start(Config(port), LogLevel.Warning);
             _client = _listener.AcceptTcpClient();
             _client.ReceiveTimeout = 10000;
+            Assert.Null(start.Result);
+            InitFrame = ReadFrame();
+        }
+
+        public Agent Agent { get; } = new Agent();
+
+        public byte[] InitFrame { get; }
+
+        public static Gateway.Config Config(int port)
+        {
+            return Config("{\"address\": \"127.0.0.1\", \"port\": " + port + ", \"labels\": [\"00000001\", \"00000002\"]}");
+        }
+
+        public static Gateway.Config Config(string json)
+        {
+            return new Gateway.Config { Value = JsonParser.Default.Parse<Struct>(json) };
         }
 
         /// <summary>
@@ -58,7 +77,8 @@ namespace PTLConnector.Tests
 
         public void Dispose()
         {
-            _client?.Close();
+            Agent.Connector.Disconnect();
+            _client.Close();
             _listener.Stop();
         }
     }

@@ -1,6 +1,4 @@
 using common_agent;
-using Google.Protobuf;
-using Google.Protobuf.WellKnownTypes;
 using Xunit;
 
 namespace PTLConnector.Tests
@@ -9,7 +7,7 @@ namespace PTLConnector.Tests
     {
         private static Errors Validate(string json)
         {
-            return Validator.ValidateConfiguration(new Gateway.Config { Value = JsonParser.Default.Parse<Struct>(json) });
+            return Validator.ValidateConfiguration(Device.Config(json));
         }
 
         [Fact]
