@@ -25,8 +25,8 @@ namespace PTLConnector
         public event LabelError LabelErrorEvent;
 
         /// <summary>
-        /// Filled by the TCP receive callback and drained by the parser thread; reads and writes
-        /// are meant to go under _MsgDataBufferLock.
+        /// Filled by the TCP receive callback and drained by the parser thread; every add, copy and
+        /// remove goes under _MsgDataBufferLock.
         /// </summary>
         private List<byte> _MsgDataBuffer = new List<byte>();
         private object _MsgDataBufferLock = new object();
@@ -188,8 +188,8 @@ namespace PTLConnector
                         lock (_MsgDataBufferLock)
                         {
                             Array.Copy(_MsgDataBuffer.ToArray(), 0, frameData, 0, 3);
+                            _MsgDataBuffer.RemoveRange(0, 2);
                         }
-                        _MsgDataBuffer.RemoveRange(0, 2);
                         _logger.LogDebug("data-" + Utils.ByteToString(frameData) + " is removed");
                     }
                     continue;
@@ -272,7 +272,10 @@ namespace PTLConnector
 
                     _logger.LogDebug("frame-" + Utils.ByteToString(frameData) + " have handled");
                     //清除帧内数据
-                    _MsgDataBuffer.RemoveRange(0, dataLen);
+                    lock (_MsgDataBufferLock)
+                    {
+                        _MsgDataBuffer.RemoveRange(0, dataLen);
+                    }
                     _logger.LogDebug("data-" + Utils.ByteToString(frameData) + " is removed");
                 }
             }
@@ -584,7 +587,7 @@ namespace PTLConnector
 
         public List<PtlGateway> GetAllGateway()
         {
-            return null;
+            return new List<PtlGateway> { Gateway };
         }
 
         public Errors SetMaterial(string labelName, List<Job> jobs)
