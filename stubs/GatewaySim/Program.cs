@@ -79,7 +79,7 @@ namespace GatewaySim
                         Send(new List<byte> { 0x01, frame[7], 0x01, 0x00 });
                     }
                 }
-                catch (Exception e) when (e is IOException || e is EndOfStreamException)
+                catch (IOException)
                 {
                     Console.WriteLine("connector disconnected");
                 }
