@@ -182,7 +182,7 @@ namespace PTLConnector
                     _logger.LogDebug(
                         $"The length-{dataLen} on message or the label address is wrong");
                     //清空头到长度位置
-                    if (dataLen >= 3)
+                    if (dataLen > 0)
                     {
                         frameData = new byte[3];
                         lock (_MsgDataBufferLock)
@@ -602,11 +602,14 @@ namespace PTLConnector
             data.AddRange(gatewayAddr);
             data.Add(0x03);
             data.Add(0x01);
-            // An unknown label name adds no address bytes, and the frame is still sent.
             if (Gateway.Labels.ContainsKey(labelName))
             {
                 PtlLabel jobLabelAddr = Gateway.Labels[labelName];
                 data.AddRange(jobLabelAddr.Address);
+            }
+            else
+            {
+                return new Errors("Label not found: " + labelName);
             }
 
             //数据长度
@@ -641,6 +644,10 @@ namespace PTLConnector
                 PtlLabel LabelAddr = Gateway.Labels[labelName];
                 data.AddRange(LabelAddr.Address);
             }
+            else
+            {
+                return new Errors("Label not found: " + labelName);
+            }
 
             // The two bytes that follow are the light number (high byte always 0) and the status.
             data.Add(0x02);
@@ -671,6 +678,10 @@ namespace PTLConnector
                 PtlLabel labelAddr = Gateway.Labels[labelName];
                 data.AddRange(labelAddr.Address);
             }
+            else
+            {
+                return new Errors("Label not found: " + labelName);
+            }
 
             data.Add(0x02);
             data.Add(0x00);
@@ -698,6 +709,10 @@ namespace PTLConnector
             {
                 PtlLabel labelAddr = Gateway.Labels[labelName];
                 data.AddRange(labelAddr.Address);
+            }
+            else
+            {
+                return new Errors("Label not found: " + labelName);
             }
 
             // Each job is 7 bytes: order plus six display codes, so at most 36 jobs fit in this

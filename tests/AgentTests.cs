@@ -92,7 +92,7 @@ namespace PTLConnector.Tests
         }
 
         [Fact]
-        public async Task OnlyTheGoodFrameSurvivesJunkWrongTailAndSplit()
+        public async Task OnlyTheGoodFrameSurvivesJunkZeroLengthWrongTailAndSplit()
         {
             TaskCompletionSource<List<Job>> completed = new TaskCompletionSource<List<Job>>();
             _device.Agent.Connector.JobCompletedEvent += jobs => completed.TrySetResult(jobs);
@@ -100,7 +100,7 @@ namespace PTLConnector.Tests
             wrongTail[wrongTail.Length - 1] = 0x00;
             byte[] good = Device.Jit(0x01, 3, 0, 1);
 
-            _device.Send(0x01, 0x02, 0x03);
+            _device.Send(0x01, 0x02, 0x03, 0xAA, 0x00, 0x00);
             _device.Send(wrongTail);
             _device.Send(good[..6]);
             Thread.Sleep(200);
