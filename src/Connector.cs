@@ -73,7 +73,7 @@ namespace PTLConnector
         /// <summary>
         /// LED命令
         /// </summary>
-        private const byte CMDCODELDE = 0x08;
+        private const byte CMDCODELED = 0x08;
         /// <summary>
         /// 蜂鸣器命令
         /// </summary>
@@ -88,12 +88,10 @@ namespace PTLConnector
         private const byte RESPONSEFRAMECODE = 0x01;
         /// <summary>
         /// 发送命令等待延时(毫秒)
-        /// </summary>
-        private const int ST = 3100;
-        /// <summary>
-        /// Each send call blocks for ST (3100 ms) after writing, so one command costs at least
+        /// Each send call blocks this long after writing, so one command costs at least
         /// about 3.1 seconds of the caller's thread.
         /// </summary>
+        private const int SENDDELAY = 3100;
         private const byte TAIL = 0x55;
         #endregion
 
@@ -122,7 +120,7 @@ namespace PTLConnector
         {
             ResHandleDic.Add(CMDCODEINIT, InitResHandle);
             ResHandleDic.Add(CMDCODEDOWNMATERIAL, JobResHandle);
-            ResHandleDic.Add(CMDCODELDE, LedResHandle);
+            ResHandleDic.Add(CMDCODELED, LedResHandle);
             ResHandleDic.Add(CMDCODEALARM, AlarmResHandle);
             _TcpClient = new TcpClientHelper(Gateway.Ip, Gateway.Port, Gateway.Name);
             _TcpClient.RecDataEvent += _TcpClient_RecDataEvent;
@@ -581,7 +579,7 @@ namespace PTLConnector
             }
             Gateway.Labels = labelDics;
             _TcpClient.SendMessage(Prodata(initData));
-            Thread.Sleep(ST);
+            Thread.Sleep(SENDDELAY);
             return null;
         }
 
@@ -623,7 +621,7 @@ namespace PTLConnector
                 data.Add(Convert.ToByte(jobs[i].MaterialCount & 0xFF));
             }
             _TcpClient.SendMessage(Prodata(data));
-            Thread.Sleep(ST);
+            Thread.Sleep(SENDDELAY);
             return null;
         }
 
@@ -641,8 +639,8 @@ namespace PTLConnector
             data.Add(0x01);
             if (Gateway.Labels.ContainsKey(labelName))
             {
-                PtlLabel LabelAddr = Gateway.Labels[labelName];
-                data.AddRange(LabelAddr.Address);
+                PtlLabel labelAddr = Gateway.Labels[labelName];
+                data.AddRange(labelAddr.Address);
             }
             else
             {
@@ -657,7 +655,7 @@ namespace PTLConnector
             data.Add(Convert.ToByte(status));
 
             _TcpClient.SendMessage(Prodata(data));
-            Thread.Sleep(ST);
+            Thread.Sleep(SENDDELAY);
             return null;
         }
 
@@ -689,7 +687,7 @@ namespace PTLConnector
             data.Add(Convert.ToByte(status));
 
             _TcpClient.SendMessage(Prodata(data));
-            Thread.Sleep(ST);
+            Thread.Sleep(SENDDELAY);
             return null;
         }
 
@@ -726,7 +724,7 @@ namespace PTLConnector
             }
 
             _TcpClient.SendMessage(Prodata(data));
-            Thread.Sleep(ST);
+            Thread.Sleep(SENDDELAY);
             return null;
         }
 

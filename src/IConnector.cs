@@ -14,7 +14,7 @@ namespace PTLConnector
 
         List<PtlGateway> GetAllGateway();
 
-        Errors SetMaterial(string devName, List<Job> jobs);
+        Errors SetMaterial(string labelName, List<Job> jobs);
 
         Errors LedControl(string labelName, int lightOrder, int status);
 
