@@ -569,7 +569,7 @@ namespace PTLConnector
             initData.Add(0x00);
             initData.Add(0x00);
             initData.AddRange(gwAddr);
-            initData.Add(0x01);
+            initData.Add(CMDCODEINIT);
             // Convert.ToByte throws for more than 255 labels.
             initData.Add(Convert.ToByte(labels.Count));
             for (int i = 0; i < labels.Count; i++)
@@ -598,7 +598,7 @@ namespace PTLConnector
             data.Add(0x00);
             data.Add(0x00);
             data.AddRange(gatewayAddr);
-            data.Add(0x03);
+            data.Add(CMDCODEDOWNMATERIAL);
             data.Add(0x01);
             if (Gateway.Labels.ContainsKey(labelName))
             {
@@ -635,7 +635,7 @@ namespace PTLConnector
             data.Add(0x00);
             data.Add(0x00);
             data.AddRange(gatewayAddr);
-            data.Add(0x08);
+            data.Add(CMDCODELED);
             data.Add(0x01);
             if (Gateway.Labels.ContainsKey(labelName))
             {
@@ -669,7 +669,7 @@ namespace PTLConnector
             data.Add(0x00);
             data.Add(0x00);
             data.AddRange(gatewayAddr);
-            data.Add(0x09);
+            data.Add(CMDCODEALARM);
             data.Add(0x01);
             if (Gateway.Labels.ContainsKey(labelName))
             {
@@ -701,7 +701,7 @@ namespace PTLConnector
             data.Add(0x00);
             data.Add(0x00);
             data.AddRange(gatewayAddr);
-            data.Add(0x03);
+            data.Add(CMDCODEDOWNMATERIAL);
             data.Add(0x01);
             if (Gateway.Labels.ContainsKey(labelName))
             {
