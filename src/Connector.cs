@@ -228,10 +228,6 @@ namespace PTLConnector
                     }
                     _logger.LogDebug("get a frame data of normal-" + Utils.ByteToString(frameData));
 
-                    // The first four bytes are copied out but not read again in this method.
-                    byte[] gwAddr = new byte[4];
-                    Array.Copy(frameData, 0, gwAddr, 0, 4);
-
                     byte frameType = frameData[FRAMETYPEINDEX];
                     byte controlCode = frameData[CONTROLCODEINDEX];
 
@@ -347,7 +343,7 @@ namespace PTLConnector
                                 {
                                     BaseLabelAddressStr = label.Name,
                                     BaseLabelAddress = pickingPlace,
-                                    JobOrder = (int)(usrData[0]),
+                                    JobOrder = usrData[0],
                                     MaterialCount = (usrData[1] << 8) + usrData[2]
                                 };
                                 jobs.Add(job); 
@@ -355,8 +351,7 @@ namespace PTLConnector
                             //错误信息
                             else if (usrInfoCode == 0x0A)
                             {
-                                var errCode = usrData;
-                                _logger.LogDebug($"gateway info-{Utils.ByteToString(data)}, a error msg, error code :{errCode}");
+                                _logger.LogDebug($"gateway info-{Utils.ByteToString(data)}, a error msg, error code :{usrData}");
                                 PtlLabel label = GetLabel(pickingPlace);
                                 if (label == null)
                                 {
@@ -365,7 +360,7 @@ namespace PTLConnector
                                 }
                                 // The raw error bytes are stored on the shared label object held
                                 // in Gateway.Labels.
-                                label.ErrorCode = errCode;
+                                label.ErrorCode = usrData;
                                 abnormalLabels.Add(label);
                             }
                         }
@@ -445,7 +440,6 @@ namespace PTLConnector
         private bool JobResHandle(byte[] data)
         {
             var cmdResult = data[CMDRESULTINDEX];
-            var label = data[10];
             switch (cmdResult)
             {
                 case 0x01:  //成功
@@ -470,7 +464,6 @@ namespace PTLConnector
         private bool LedResHandle(byte[] data)
         {
             var cmdResult = data[CMDRESULTINDEX];
-            var label = data[10];
             switch (cmdResult)
             {
                 case 0x01:  //成功
@@ -495,7 +488,6 @@ namespace PTLConnector
         private bool AlarmResHandle(byte[] data)
         {
             var cmdResult = data[CMDRESULTINDEX];
-            var label = data[10];
             switch (cmdResult)
             {
                 case 0x01:  //成功
@@ -664,7 +656,7 @@ namespace PTLConnector
             labelName = labelName.Trim();
             List<byte> data = new List<byte>();
             byte[] gatewayAddr = Gateway.GetIpAddress();
-            if (gatewayAddr == null && gatewayAddr == null) return new Errors("Gateway IP not found");
+            if (gatewayAddr == null) return new Errors("Gateway IP not found");
 
             data.Add(0x00);
             data.Add(0x00);

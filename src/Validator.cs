@@ -1,4 +1,3 @@
-using System.Xml.Schema;
 using common_agent;
 
 namespace PTLConnector
