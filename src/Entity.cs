@@ -80,29 +80,29 @@ namespace PTLConnector
             _dataShow.Add("D", 13);
             _dataShow.Add("E", 14);
             _dataShow.Add("F", 15);
-            _dataShow.Add("G", Convert.ToByte(6));
-            _dataShow.Add("I", Convert.ToByte(1));
-            _dataShow.Add("O", Convert.ToByte(0));
-            _dataShow.Add("S", Convert.ToByte(5));
-            _dataShow.Add("Y", Convert.ToByte(4));
-            _dataShow.Add("Z", Convert.ToByte(2));
+            _dataShow.Add("G", 6);
+            _dataShow.Add("I", 1);
+            _dataShow.Add("O", 0);
+            _dataShow.Add("S", 5);
+            _dataShow.Add("Y", 4);
+            _dataShow.Add("Z", 2);
             _dataShow.Add("a", 10);
             _dataShow.Add("b", 11);
             _dataShow.Add("c", 12);
             _dataShow.Add("d", 13);
             _dataShow.Add("e", 14);
             _dataShow.Add("f", 15);
-            _dataShow.Add("g", Convert.ToByte(9));
-            _dataShow.Add("i", Convert.ToByte(1));
-            _dataShow.Add("o", Convert.ToByte(0));
-            _dataShow.Add("s", Convert.ToByte(5));
-            _dataShow.Add("y", Convert.ToByte(4));
-            _dataShow.Add("z", Convert.ToByte(2));
-            _dataShow.Add("r", Convert.ToByte(16));
-            _dataShow.Add("-", Convert.ToByte(17));
-            _dataShow.Add("Full", Convert.ToByte(18));
-            _dataShow.Add("Null", Convert.ToByte(19));
-            _dataShow.Add(" ", Convert.ToByte(19));
+            _dataShow.Add("g", 9);
+            _dataShow.Add("i", 1);
+            _dataShow.Add("o", 0);
+            _dataShow.Add("s", 5);
+            _dataShow.Add("y", 4);
+            _dataShow.Add("z", 2);
+            _dataShow.Add("r", 16);
+            _dataShow.Add("-", 17);
+            _dataShow.Add("Full", 18);
+            _dataShow.Add("Null", 19);
+            _dataShow.Add(" ", 19);
         }
 
         public byte[] BaseLabelAddress
